@@ -6,6 +6,8 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Text;
 using System.Text.Json;
+using Microsoft.Win32;
+using STATSTG = System.Runtime.InteropServices.ComTypes.STATSTG;
 
 namespace AlnoVio.Thumbnails;
 
@@ -25,6 +27,8 @@ internal interface IThumbnailProvider
     void GetThumbnail(uint cx, out nint phbmp, out int pdwAlpha);
 }
 
+internal enum STATFLAG { STATFLAG_NONAME = 1 }
+
 [ComVisible(true)]
 [Guid(ClsId)]
 [ClassInterface(ClassInterfaceType.None)]
@@ -32,6 +36,26 @@ public class PelteZaThumbnail : IInitializeWithStream, IThumbnailProvider
 {
     public const string ClsId = "9C5B2E7A-4D3F-4E8B-9A1C-7F2E6D8B3A55";
     private byte[]? _data;
+    // Explorer looks up HKCR\<extension>\ShellEx\{IThumbnailProvider IID} for a handler's CLSID.
+    private const string ThumbnailHandlerKey = @"ShellEx\{e357fccd-a995-4576-b01f-234630154e96}";
+    private static readonly string[] ProjectExtensions = { ".wcr", ".crw", ".alnovio" };
+
+    [ComRegisterFunction]
+    public static void Register(Type type)
+    {
+        foreach (var extension in ProjectExtensions)
+        {
+            using var key = Registry.ClassesRoot.CreateSubKey(extension + "\\" + ThumbnailHandlerKey);
+            key.SetValue("", "{" + ClsId + "}");
+        }
+    }
+
+    [ComUnregisterFunction]
+    public static void Unregister(Type type)
+    {
+        foreach (var extension in ProjectExtensions)
+            Registry.ClassesRoot.DeleteSubKey(extension + "\\" + ThumbnailHandlerKey, false);
+    }
 
     public void Initialize(IStream pstream, int grfMode)
     {
