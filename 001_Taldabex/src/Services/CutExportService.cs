@@ -95,7 +95,8 @@ public sealed class CutExportService
         {
             if (settings.RegistrationMarkStyle is RegistrationMarkStyle.BoxFilled or RegistrationMarkStyle.BoxOutline)
             {
-                yield return new RegistrationPrimitive(x, y, size, size, 0, true, true);
+                var filled = settings.RegistrationMarkStyle == RegistrationMarkStyle.BoxFilled;
+                yield return new RegistrationPrimitive(x, y, size, size, filled ? 0 : stroke, true, filled);
             }
             else if (settings.RegistrationMarkStyle == RegistrationMarkStyle.Crosshair)
             {
@@ -335,6 +336,8 @@ public sealed class CutExportService
     /// </summary>
     private static string XmlName(string value) => (SecurityElement.Escape(value) ?? "item").Replace("\"", "&quot;");
 }
+
+public enum RegistrationMarkStyle { Pattern, BoxFilled, BoxOutline, Crosshair, LBracket }
 
 public sealed record CutSettings(
     bool RegistrationMarksEnabled,

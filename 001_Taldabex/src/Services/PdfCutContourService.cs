@@ -8,11 +8,13 @@ using PdfSharp.Pdf.IO;
 
 namespace Taldabex.Services;
 
-public readonly record struct CutVectorCommand(
+public enum CutVectorCommandKind { Move, Line, Curve, Close }
+
+public record struct CutVectorCommand(
     CutVectorCommandKind Kind,
     Point Point,
-    Point Control1,
-    Point Control2);
+    Point Control1 = default,
+    Point Control2 = default);
 
 public sealed record CutVectorPath(IReadOnlyList<CutVectorCommand> Commands);
 
@@ -99,7 +101,7 @@ public sealed class PdfCutContourService
                 {
                     var values = Numbers(tokens, 6);
                     if (values is not null)
-                        state.Transform.Append(new Matrix(values[0], values[1], values[2], values[3], values[4], values[5]));
+                        state.Transform.Prepend(new Matrix(values[0], values[1], values[2], values[3], values[4], values[5]));
                     break;
                 }
                 case "w":
