@@ -32,15 +32,23 @@ public sealed class ExportService
     {
         using var sources = new SourceCache();
         var document = new PdfDocument();
-        foreach (var original in items.Where(item => !item.IsProductionCopy))
+        foreach (var pieces in RipPages(items))
         {
-            var pieces = items.Where(item => item == original || item.ProductionSource == original).ToList();
-            var lengthMm = pieces.Max(piece => piece.CenterYMm + piece.BoundsHeightMm / 2) + marginMm;
-            for (var copy = 0; copy < original.PrintQuantity; copy++)
+            var lengthMm = RipPageLengthMm(pieces, marginMm);
+            for (var copy = 0; copy < pieces[0].PrintQuantity; copy++)
                 AddPage(document, sources, pieces, mediaWidthMm, lengthMm, marks);
         }
         document.Save(path);
     }
+
+    /// <summary>The pieces of each RIP page: an original item first, then its production copies.</summary>
+    public static IEnumerable<List<SourceItem>> RipPages(IReadOnlyList<SourceItem> items) =>
+        items.Where(item => !item.IsProductionCopy)
+            .Select(original => items.Where(item => item.ProductionSource == original).Prepend(original).ToList());
+
+    /// <summary>A RIP page ends at its lowest piece plus the margin.</summary>
+    public static double RipPageLengthMm(IEnumerable<SourceItem> pieces, double marginMm) =>
+        pieces.Max(piece => piece.CenterYMm + piece.BoundsHeightMm / 2) + marginMm;
 
     private static void AddPage(PdfDocument document, SourceCache sources, IEnumerable<SourceItem> items, double widthMm, double lengthMm, CutSettings? marks)
     {
