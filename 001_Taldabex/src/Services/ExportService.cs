@@ -21,7 +21,7 @@ public sealed class ExportService
     public void ExportPdf(string path, IReadOnlyList<SourceItem> items, double mediaWidthMm, double mediaLengthMm, CutSettings? marks = null)
     {
         using var sources = new SourceCache();
-        var document = new PdfDocument();
+        using var document = new PdfDocument();
         AddPage(document, sources, items, mediaWidthMm, mediaLengthMm, marks);
         document.Save(path);
     }
@@ -31,7 +31,7 @@ public sealed class ExportService
     public void ExportRipPdf(string path, IReadOnlyList<SourceItem> items, double mediaWidthMm, double marginMm, CutSettings? marks = null)
     {
         using var sources = new SourceCache();
-        var document = new PdfDocument();
+        using var document = new PdfDocument();
         foreach (var pieces in RipPages(items))
         {
             var lengthMm = RipPageLengthMm(pieces, marginMm);
