@@ -92,7 +92,7 @@ public partial class MainWindow : Window
         }
         Arrange();
         if (failed.Count > 0)
-            MessageBox.Show(this, T("Não foi possível abrir:") + "\n\n" + string.Join("\n", failed), Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            ShowMessage(T("Não foi possível abrir:") + "\n\n" + string.Join("\n", failed), MessageBoxImage.Warning);
     }
 
     /// <summary>Shows the project's preview first; on Abrir the current work is backed up when
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            MessageBox.Show(this, T("Não foi possível abrir:") + "\n\n" + ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            ShowMessage(T("Não foi possível abrir:") + "\n\n" + ex.Message, MessageBoxImage.Warning);
             return;
         }
         if (new ProjectPreviewWindow(project, path) { Owner = this }.ShowDialog() != true)
@@ -171,7 +171,7 @@ public partial class MainWindow : Window
             DrawSheet();
         ShowItem();
         if (missing.Count > 0)
-            MessageBox.Show(this, T("Arquivos não encontrados:") + "\n\n" + string.Join("\n", missing), Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            ShowMessage(T("Arquivos não encontrados:") + "\n\n" + string.Join("\n", missing), MessageBoxImage.Warning);
     }
 
     /// <summary>The current work as a project: each original item with its number of copies.</summary>
@@ -311,8 +311,8 @@ public partial class MainWindow : Window
     private static double Number(TextBox box, double fallback) =>
         double.TryParse(box.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out var value) ? value : fallback;
 
-    private static void ShowMessage(Window owner, string text, MessageBoxImage icon = MessageBoxImage.Information) =>
-        MessageBox.Show(owner, text, owner.Title, MessageBoxButton.OK, icon);
+    private void ShowMessage(string text, MessageBoxImage icon = MessageBoxImage.Information) =>
+        MessageBox.Show(this, text, Title, MessageBoxButton.OK, icon);
 
     /// <summary>Fills the media and printer panels from the settings.</summary>
     private void ShowSettings()
@@ -566,7 +566,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ShowMessage(this, ex.Message, MessageBoxImage.Warning);
+            ShowMessage(ex.Message, MessageBoxImage.Warning);
         }
     }
 
@@ -742,7 +742,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ShowMessage(this, T("Falha ao exportar:") + "\n\n" + ex.Message, MessageBoxImage.Warning);
+            ShowMessage(T("Falha ao exportar:") + "\n\n" + ex.Message, MessageBoxImage.Warning);
         }
     }
 
@@ -758,7 +758,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            ShowMessage(this, T("Falha ao exportar:") + "\n\n" + ex.Message, MessageBoxImage.Warning);
+            ShowMessage(T("Falha ao exportar:") + "\n\n" + ex.Message, MessageBoxImage.Warning);
         }
     }
 
@@ -767,7 +767,7 @@ public partial class MainWindow : Window
         var printer = _settings.LastPrinter;
         if (string.IsNullOrEmpty(printer) || _items.Count == 0)
         {
-            ShowMessage(this, T("Escolha uma impressora e adicione arquivos."));
+            ShowMessage(T("Escolha uma impressora e adicione arquivos."));
             return;
         }
         try
@@ -781,11 +781,11 @@ public partial class MainWindow : Window
                 : !_settings.CutAfter ? T("Enviado para impressão.")
                 : result.CutApplied ? T("Enviado para impressão, com corte ao final.")
                 : T("Enviado para impressão; a impressora não aceitou o corte.");
-            ShowMessage(this, text);
+            ShowMessage(text);
         }
         catch (Exception ex)
         {
-            ShowMessage(this, T("Falha ao imprimir:") + "\n\n" + ex.Message, MessageBoxImage.Warning);
+            ShowMessage(T("Falha ao imprimir:") + "\n\n" + ex.Message, MessageBoxImage.Warning);
         }
     }
 
