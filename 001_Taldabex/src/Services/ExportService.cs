@@ -72,6 +72,9 @@ public sealed class ExportService
         gfx.ScaleTransform(item.MirrorHorizontal ? -1 : 1, item.MirrorVertical ? -1 : 1);
         var width = item.WidthMm * PointsPerMm;
         var height = item.HeightMm * PointsPerMm;
+        // PDFsharp draws a /Rotate 90 or 270 page turned, but scaled by its unturned size from the box's bottom-left corner.
+        if (source is XPdfForm form && form.Page!.Rotate % 180 != 0)
+            gfx.ScaleAtTransform(form.PointWidth / form.PointHeight, form.PointHeight / form.PointWidth, -width / 2, height / 2);
         gfx.DrawImage(source, -width / 2, -height / 2, width, height);
         gfx.Restore(state);
     }
