@@ -122,10 +122,10 @@ public sealed class CutExportService
     {
         // A negative offset is treated as zero, so the box never shrinks inside the item.
         var offset = Math.Max(0, offsetMm);
-        var x = item.XMm - offset;
-        var y = item.YMm - offset;
-        var width = item.WidthMm + offset * 2;
-        var height = item.HeightMm + offset * 2;
+        var x = item.CenterXMm - item.BoundsWidthMm / 2 - offset;
+        var y = item.CenterYMm - item.BoundsHeightMm / 2 - offset;
+        var width = item.BoundsWidthMm + offset * 2;
+        var height = item.BoundsHeightMm + offset * 2;
         // Width and height are kept at a minimum of 1 mm, so an empty item still produces a
         // visible rectangle.
         return (x, y, Math.Max(1, width), Math.Max(1, height));
