@@ -753,8 +753,23 @@ public partial class MainWindow : Window
             return;
         try
         {
-            _cutExport.ExportSvg(dialog.FileName, _items, MediaWidthMm, MediaLengthMm, CutSettingsFromPanel());
-            StatusText.Text = T("Arquivo de corte exportado:") + " " + dialog.FileName;
+            var settings = CutSettingsFromPanel();
+            var written = new List<string>();
+            if (IsRip)
+            {
+                // One cut file per RIP page, each as long as that page and with its own marks.
+                foreach (var pieces in ExportService.RipPages(_items))
+                {
+                    written.Add(System.IO.Path.ChangeExtension(dialog.FileName, null) + $"-{written.Count + 1}.svg");
+                    _cutExport.ExportSvg(written[^1], pieces, MediaWidthMm, ExportService.RipPageLengthMm(pieces, MarginMm), settings);
+                }
+            }
+            else
+            {
+                written.Add(dialog.FileName);
+                _cutExport.ExportSvg(dialog.FileName, _items, MediaWidthMm, MediaLengthMm, settings);
+            }
+            StatusText.Text = T("Arquivo de corte exportado:") + " " + written.FirstOrDefault();
         }
         catch (Exception ex)
         {
