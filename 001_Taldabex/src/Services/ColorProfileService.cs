@@ -68,14 +68,14 @@ public sealed class ColorProfileService
             throw new InvalidDataException("Selecione um perfil .ICC ou .ICM.");
         }
 
-        // Parsing before the copy means an unreadable profile throws here and is never placed in
-        // the profiles folder.
-        var candidate = new ColorProfile(sourcePath);
+        // Reading the description parses the profile, so an unreadable one throws here and is never
+        // placed in the profiles folder.
+        var description = new ColorProfile(sourcePath).Description ?? "";
         Directory.CreateDirectory(ProfilesDirectory);
         var destination = Path.Combine(ProfilesDirectory, Path.GetFileName(sourcePath));
         // Overwrites any existing profile with the same file name, including a copied bundled one.
         File.Copy(sourcePath, destination, true);
-        return new(Path.GetFileName(destination), destination, candidate.Description ?? "");
+        return new(Path.GetFileName(destination), destination, description);
     }
 
     public static System.Windows.Media.ImageSource TransformForPrint(SourceItem item, ColorManagementOptions options)
