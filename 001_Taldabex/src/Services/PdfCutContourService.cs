@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Media;
 using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
 using PdfSharp.Pdf.Content;
 using PdfSharp.Pdf.IO;
 
@@ -54,9 +55,13 @@ public sealed class PdfCutContourService
 
         var page = document.Pages[pageIndex];
         var content = ContentReader.ReadContent(page).ToContent();
+        // CS names a colour space through a page resource key, so each key is mapped to the space
+        // it stands for, such as [ /Separation /CutContour /DeviceCMYK 5 0 R ].
+        var colorSpaces = page.Resources.Elements.GetDictionary("/ColorSpace")?.Elements
+            .ToDictionary(entry => entry.Key, entry => ((entry.Value as PdfReference)?.Value ?? entry.Value)?.ToString() ?? "");
         // Page height is needed to flip the y axis, because PDF measures y upward from the
         // bottom-left corner.
-        var paths = Parse(System.Text.Encoding.ASCII.GetString(content), page.Height.Point);
+        var paths = Parse(System.Text.Encoding.ASCII.GetString(content), page.Height.Point, colorSpaces ?? new Dictionary<string, string>());
 
         lock (_cache)
             _cache[key] = (modified, paths);
@@ -68,7 +73,7 @@ public sealed class PdfCutContourService
     /// list is cleared. Path commands build up until a painting operator either keeps them as a cut
     /// path or drops them.
     /// </summary>
-    private static IReadOnlyList<CutVectorPath> Parse(string content, double pageHeightPt)
+    private static IReadOnlyList<CutVectorPath> Parse(string content, double pageHeightPt, IReadOnlyDictionary<string, string> colorSpaces)
     {
         var result = new List<CutVectorPath>();
         var currentCommands = new List<CutVectorCommand>();
@@ -112,10 +117,13 @@ public sealed class PdfCutContourService
                     break;
                 }
                 case "CS":
-                    // Only the colour space name is kept; SC or SCN later checks it for a
-                    // separation named CutContour.
-                    state.StrokeColorSpace = tokens.LastOrDefault() ?? "";
+                {
+                    // Only the colour space is kept, a resource key replaced by the space it names;
+                    // SC or SCN later checks it for a separation named CutContour.
+                    var name = tokens.LastOrDefault() ?? "";
+                    state.StrokeColorSpace = colorSpaces.TryGetValue(name, out var space) ? space : name;
                     break;
+                }
                 case "K":
                     state.IsCutStroke = IsProcessMagenta(tokens);
                     break;
